@@ -18,7 +18,8 @@ namespace SolvaNix
     // combat log. Getting no answer at all throws an ApiException with a message of its own.
     static class Api
     {
-        const string BaseUrl = "https://lorraren.com";
+        // The environment variable LORRAREN_URL, when it is set, points the program at another site.
+        static readonly string BaseUrl = Environment.GetEnvironmentVariable("LORRAREN_URL") ?? "https://lorraren.com";
 
         /// <summary>
         /// For example "LorraRen-Windows/1.2.3", taken from the first three parts of the assembly

@@ -70,9 +70,10 @@ namespace SolvaNix
             // The table is taken to end at the first line that begins with "}".
             int close = lua.IndexOf("\n}", valueStart, StringComparison.Ordinal);
             if (close < 0) return false;
-            // Reverses LuaQuote's escapes for quote, newline and backslash only.
+            // Reverses LuaQuote's escapes for quote, newline and backslash in one pass, so that an
+            // escaped backslash followed by n stays a backslash and an n.
             foreach (Match m in Regex.Matches(lua.Substring(valueStart, close - valueStart), "\"((?:[^\"\\\\]|\\\\.)*)\""))
-                waiting.Add(m.Groups[1].Value.Replace("\\\"", "\"").Replace("\\n", "\n").Replace("\\\\", "\\"));
+                waiting.Add(Regex.Replace(m.Groups[1].Value, "\\\\(.)", e => e.Groups[1].Value == "n" ? "\n" : e.Groups[1].Value));
             // Following line breaks are included too, so cutting the table out leaves no blank
             // lines.
             end = close + 2;
