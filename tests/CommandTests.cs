@@ -103,7 +103,7 @@ namespace SolvaNix.Tests
         }
 
         [Fact]
-        public async Task InstallReplacesTheAddOnAndUndoPutsItBack()
+        public async Task InstallListAndUndoAnAddOn()
         {
             var logs = Game();
             var addOn = Path.Combine(Path.GetDirectoryName(logs), "Interface", "AddOns", "LorraRen");
@@ -117,10 +117,12 @@ namespace SolvaNix.Tests
                 Assert.True(File.Exists(Path.Combine(addOn, "LorraRen.toc")));
                 Assert.False(File.Exists(Path.Combine(addOn, "old.lua")));
                 Assert.True(File.Exists(Path.Combine(AddOns.BackupFolder, "LorraRen", "old.lua")));
+                yield return "addons";
                 yield return "undo";
             }
             var output = await Run(logs, Lines());
             Assert.Contains("LorraRen replaced", output);
+            Assert.Contains("LorraRen 1.0 installed", output);
             Assert.Contains("The add-on is back as it was.", output);
             Assert.Equal(new[] { "old.lua" }, Directory.GetFiles(addOn).Select(Path.GetFileName));
         }
