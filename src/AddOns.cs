@@ -60,8 +60,10 @@ namespace SolvaNix
             // earlier failed run never mix.
             var staging = Path.Combine(StagingFolder, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(staging);
+            var existed = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
             // The finally below always removes the work folder, and ignores a failure to do so so
-            // that it cannot hide the exception that got there.
+            // that it cannot hide the exception that got there. A failure part-way undoes the
+            // folders already put in, so the add-ons folder is left as it was.
             try
             {
                 using (var archive = ZipFile.OpenRead(zipPath))
@@ -83,7 +85,6 @@ namespace SolvaNix
                         entry.ExtractToFile(target, true);
                     }
                 }
-                var existed = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
                 Directory.CreateDirectory(BackupFolder);
                 foreach (var folder in a.Folders)
                 {
@@ -91,17 +92,21 @@ namespace SolvaNix
                     if (!Directory.Exists(from)) throw new InvalidDataException("The download does not hold the " + folder + " folder.");
                     var target = Path.Combine(addOnsFolder, folder);
                     var backup = Path.Combine(BackupFolder, folder);
-                    existed[folder] = Directory.Exists(target);
+                    var had = Directory.Exists(target);
                     // Only one backup per folder is kept, so the previous backup is dropped before
                     // the current copy moves in.
                     if (Directory.Exists(backup)) Directory.Delete(backup, true);
                     // The old folder must be out of the way before the new one moves in, since
                     // Directory.Move fails when the target exists.
-                    if (existed[folder]) MoveFolder(target, backup);
+                    if (had) MoveFolder(target, backup);
+                    // Noted only once the old folder is in the backup, so an undo never takes an
+                    // incomplete backup for it.
+                    existed[folder] = had;
                     MoveFolder(from, target);
                 }
                 return existed;
             }
+            catch { Undo(existed, addOnsFolder); throw; }
             finally { try { Directory.Delete(staging, true); } catch { } }
         }
 

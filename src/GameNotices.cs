@@ -95,8 +95,9 @@ namespace SolvaNix
             foreach (var file in files)
             {
                 // Checked again before each file, since the game can start while files are
-                // written.
-                if (GameRunning()) return -1;
+                // written. Files already written keep their notices, which are then marked
+                // delivered below.
+                if (GameRunning()) { if (written) break; return -1; }
                 string lua;
                 try { lua = File.ReadAllText(file, Encoding.UTF8); }
                 catch (IOException) { continue; }

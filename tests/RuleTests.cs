@@ -38,8 +38,11 @@ namespace SolvaNix.Tests
             Assert.Equal(notices, string.Join("|", waiting));
         }
 
-        [Fact]
-        public void InstallWithAFileOutsideTheAddOnTouchesNothing()
+        // A stray file, or a folder missing from the download after another was put in.
+        [Theory]
+        [InlineData("../evil.lua", "Stray")]
+        [InlineData("Stray/more.lua", "Stray", "Missing")]
+        public void InstallThatFailsLeavesTheAddOnsFolderAsItWas(string entry, params string[] folders)
         {
             var addOns = Directory.CreateTempSubdirectory().FullName;
             Directory.CreateDirectory(Path.Combine(addOns, "Stray"));
@@ -48,9 +51,9 @@ namespace SolvaNix.Tests
             using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             {
                 archive.CreateEntry("Stray/new.lua");
-                archive.CreateEntry("../evil.lua");
+                archive.CreateEntry(entry);
             }
-            var addOn = new Api.AddOn { Name = "Stray", Folders = new[] { "Stray" } };
+            var addOn = new Api.AddOn { Name = "Stray", Folders = folders };
 
             Assert.Throws<InvalidDataException>(() => AddOns.Install(zip, addOn, addOns));
             Assert.Equal(new[] { Path.Combine(addOns, "Stray", "old.lua") }, Directory.GetFiles(addOns, "*", SearchOption.AllDirectories));
