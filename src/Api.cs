@@ -291,9 +291,9 @@ namespace SolvaNix
 
                     var req = new HttpRequestMessage(HttpMethod.Post, BaseUrl + "/api/upload") { Content = content };
                     var json = await Send(req, key);
-                    int got2;
+                    int returned;
                     // An answer without a report number keeps the previous one.
-                    if (int.TryParse(Regex.Match(json, "\"report\"\\s*:\\s*(\\d+)").Groups[1].Value, out got2)) report = got2;
+                    if (int.TryParse(Regex.Match(json, "\"report\"\\s*:\\s*(\\d+)").Groups[1].Value, out returned)) report = returned;
                     // With 3 pieces this reports 33, 66 and 100.
                     if (progress != null) progress.Report((index + 1) * 100 / total);
                 }
